@@ -16,9 +16,9 @@ internal sealed class MainWindow : Form
     private readonly UpdateBanner updateBanner;
     private readonly System.Windows.Forms.Timer navigationTimer;
     /// <summary>
-    /// NavigationCompleted also fires for navigations canceled in OnNavigationStarting. Their IDs
-    /// are kept here so the completion handler skips them. Otherwise it would replace the
-    /// main-space notice with a failure message and a retry button.
+    /// NavigationCompleted also fires for navigations canceled in OnNavigationStarting, to the test
+    /// area or to other sites. Their IDs are kept here so the completion handler skips them.
+    /// Otherwise it would replace the status with a failure message and a retry button.
     /// </summary>
     private readonly HashSet<ulong> canceledTestNavigations = [];
     private CoreWebView2Environment? environment;
@@ -271,6 +271,7 @@ internal sealed class MainWindow : Form
         if (!DesktopSecurity.IsPublicPage(args.Uri))
         {
             args.Cancel = true;
+            canceledTestNavigations.Add(args.NavigationId);
             if (args.IsUserInitiated)
                 DesktopSettings.OpenExternal(args.Uri);
             return;
