@@ -49,7 +49,7 @@ internal sealed class Shell : IDisposable
         var end = DateTime.UtcNow.AddSeconds(10);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < end, "timed out: " + (Application.OpenForms.Count > 0 ? Application.OpenForms[0].Controls.OfType<StatusStrip>().FirstOrDefault()?.Items[0].Text : "no form"));
+            Assert.True(DateTime.UtcNow < end, "timed out");
             System.Windows.Forms.Application.DoEvents();
             Thread.Sleep(5);
         }
@@ -80,7 +80,9 @@ internal sealed class Shell : IDisposable
         var work = new System.Collections.Concurrent.BlockingCollection<Action>();
         var thread = new Thread(() =>
         {
-            // As Program.Main starts: the Velopack hook first, then Windows Forms.
+            // As Program.Main starts: the Velopack hook first, then Windows Forms. Velopack's own
+            // log goes to the local data folder too, so that moves out of the user's first.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "jalvotec-tests"));
             Velopack.VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             foreach (var action in work.GetConsumingEnumerable()) action();
