@@ -48,7 +48,7 @@ internal sealed class MainWindow : Form
         retry = new ToolStripButton("Réessayer") { Visible = false };
         updateBanner = new UpdateBanner();
         // 45 s limit per navigation. It starts when an allowed navigation begins and stops on
-        // completion or when a test-area navigation is canceled.
+        // completion or when a navigation is canceled here, as its completion is then skipped.
         navigationTimer = new System.Windows.Forms.Timer { Interval = 45_000 };
         var menu = CreateMenu();
         MainMenuStrip = menu;
@@ -272,6 +272,7 @@ internal sealed class MainWindow : Form
         {
             args.Cancel = true;
             canceledTestNavigations.Add(args.NavigationId);
+            navigationTimer.Stop();
             if (args.IsUserInitiated)
                 DesktopSettings.OpenExternal(args.Uri);
             return;
