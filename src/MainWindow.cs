@@ -20,7 +20,7 @@ internal sealed class MainWindow : Form
     /// area or to other sites. Their IDs are kept here so the completion handler skips them.
     /// Otherwise it would replace the status with a failure message and a retry button.
     /// </summary>
-    private readonly HashSet<ulong> canceledTestNavigations = [];
+    private readonly HashSet<ulong> canceledNavigations = [];
     private CoreWebView2Environment? environment;
     private readonly string startUrl;
     private bool initializing;
@@ -190,7 +190,7 @@ internal sealed class MainWindow : Form
             };
             core.NavigationCompleted += (_, args) =>
             {
-                if (canceledTestNavigations.Remove(args.NavigationId))
+                if (canceledNavigations.Remove(args.NavigationId))
                     return;
                 navigationTimer.Stop();
                 if (args.IsSuccess)
@@ -256,7 +256,7 @@ internal sealed class MainWindow : Form
         if (DesktopSecurity.IsTestArea(args.Uri))
         {
             args.Cancel = true;
-            canceledTestNavigations.Add(args.NavigationId);
+            canceledNavigations.Add(args.NavigationId);
             navigationTimer.Stop();
             SetStatus("Cette application utilise uniquement l’espace principal de JalvoTec.");
             if (DesktopSecurity.ShouldReturnToProduction(args.Uri, currentPage))
@@ -271,7 +271,7 @@ internal sealed class MainWindow : Form
         if (!DesktopSecurity.IsPublicPage(args.Uri))
         {
             args.Cancel = true;
-            canceledTestNavigations.Add(args.NavigationId);
+            canceledNavigations.Add(args.NavigationId);
             navigationTimer.Stop();
             if (args.IsUserInitiated)
                 DesktopSettings.OpenExternal(args.Uri);
