@@ -163,9 +163,8 @@ internal sealed class MainWindow : Form
             if (IsDisposed)
                 return;
             var core = browser.CoreWebView2;
-            var webSettings = core.Settings;
             // The suffix carries the app version so the site can recognize the desktop shell.
-            webSettings.UserAgent += $" JalvoTecWindows/{DesktopSettings.Version}";
+            core.Settings.UserAgent += $" JalvoTecWindows/{DesktopSettings.Version}";
             core.Settings.IsPasswordAutosaveEnabled = false;
             core.Settings.IsGeneralAutofillEnabled = false;
             core.Settings.AreDevToolsEnabled = false;
@@ -336,7 +335,7 @@ internal sealed class MainWindow : Form
         {
             if (!await CanRestartAsync() || IsDisposed || Disposing)
                 return;
-            var choice = System.Windows.Forms.MessageBox.Show(
+            var choice = MessageBox.Show(
                 this,
                 "La mise à jour est prête.\n\nVoulez-vous relancer JalvoTec maintenant ?",
                 "Mettre à jour JalvoTec",

@@ -29,7 +29,7 @@ internal static class Program
             return;
         }
         using var form = new MainWindow(settings, inquiryUrl, firstInstance);
-        System.Windows.Forms.Application.Run(form);
+        Application.Run(form);
     }
 
     private static void RegisterInquiryProtocol()

@@ -29,6 +29,7 @@ internal sealed class UpdateService : IDisposable
     internal UpdateService(DesktopSettings settings)
     {
         this.settings = settings;
+        // The token is copied so it stays readable after Dispose releases the source.
         lifetimeToken = lifetime.Token;
         // The schedule's token is ignored. Automatic checks rely on the service's own lifetime
         // token.
@@ -46,11 +47,9 @@ internal sealed class UpdateService : IDisposable
         // Manual checks always report failures. Automatic ones report only once a download has
         // been announced.
         var announced = manual;
-        // The token is copied so it stays readable after Dispose releases the source.
-        var token = lifetimeToken;
         try
         {
-            token.ThrowIfCancellationRequested();
+            lifetimeToken.ThrowIfCancellationRequested();
             manager ??= new UpdateManager(source, null, null);
             if (!manager.IsInstalled)
             {
@@ -66,7 +65,7 @@ internal sealed class UpdateService : IDisposable
             if (manual) Notify("Recherche de mise à jour…");
             source.Timeout = 0.5;
             var update = await manager.CheckForUpdatesAsync()
-                .WaitAsync(TimeSpan.FromSeconds(35), token);
+                .WaitAsync(TimeSpan.FromSeconds(35), lifetimeToken);
             if (update is null)
             {
                 if (manual) Notify(pending is null
@@ -85,7 +84,7 @@ internal sealed class UpdateService : IDisposable
             announced = true;
             Notify("Téléchargement de la mise à jour en arrière-plan…");
             source.Timeout = 10;
-            using var download = CancellationTokenSource.CreateLinkedTokenSource(token);
+            using var download = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
             // The download stops on Dispose or after 10 minutes. The timeout case leaves the
             // lifetime token uncancelled, so it reaches the general catch and is reported.
             download.CancelAfter(TimeSpan.FromMinutes(10));
@@ -94,7 +93,7 @@ internal sealed class UpdateService : IDisposable
             OfferReady(update.TargetFullRelease.Version.ToString(), manual);
             settings.Log("update-ready");
         }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
+        catch (OperationCanceledException) when (lifetimeToken.IsCancellationRequested) { return; }
         catch
         {
             settings.Log("update-unavailable");
